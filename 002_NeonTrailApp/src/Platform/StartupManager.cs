@@ -47,11 +47,11 @@ internal sealed class StartupManager : Observable
             {
                 run.DeleteValue(ValueName, throwOnMissingValue: false);
             }
+
+            ErrorMessage = null;
         }
         catch (Exception ex) when (ex is UnauthorizedAccessException or IOException or SecurityException)
         {
-            // ErrorMessage is set here but never cleared, so a later success leaves the old
-            // message in place.
             ErrorMessage = "Windows didn’t allow NeonTrail to change its startup setting. Please try again.";
         }
 

@@ -9,6 +9,7 @@ using NeonTrail.App.Input;
 using NeonTrail.App.Platform;
 using NeonTrail.Trail;
 using NeonTrail.Updates;
+using LicenseManager = NeonTrail.Licensing.LicenseManager;
 
 namespace NeonTrail.App.UI;
 
@@ -43,13 +44,14 @@ internal sealed class PresetOption : Observable
     public void Refresh() => OnPropertyChanged(nameof(IsSelected));
 
     /// <summary>
-    /// The grayscale preset gets two stops (Outer to Inner). All others get three, with Mid at 0.5.
+    /// Vice City, the two-tone preset drawn from Outer and Inner alone, gets two stops (Outer to
+    /// Inner). All others get three, with Mid at 0.5.
     /// The gradient runs diagonally from top-left to bottom-right.
     /// </summary>
     private static System.Windows.Media.Brush CreateFill(Preset preset)
     {
         var colors = Presets.Colors(preset);
-        var stops = preset == Preset.GrayscaleGradient
+        var stops = preset == Preset.ViceCity
             ? new[]
             {
                 new System.Windows.Media.GradientStop(ToColor(colors.Outer), 0.0),
@@ -236,7 +238,7 @@ internal sealed partial class SettingsViewModel : Observable
     public string UpdateMenuTitle => Updates.Status switch
     {
         UpdateStatus.Checking => "Checking for updates…",
-        UpdateStatus.UpToDate => "Check for updates (up to date)",
+        UpdateStatus.Current => "Check for updates (up to date)",
         UpdateStatus.Available => "Download version " + Updates.AvailableVersion,
         _ => "Check for updates"
     };
@@ -257,13 +259,15 @@ internal sealed partial class SettingsViewModel : Observable
     /// other needs it true. NeedsActivation covers the remaining case, so exactly one of the three
     /// holds.
     /// </summary>
-    public bool IsStarting => License.State == LicenseState.Starting && !License.CanUseTrail;
+    public bool IsStarting => License.State == LicenseState.Checking && !License.CanUseTrail;
     /// <summary>
     /// During an active trial, opening the licence entry drops out of the ready state so the key
     /// form can be shown.
     /// </summary>
     public bool IsReady => License.CanUseTrail && !(_showLicenseEntry && IsTrialActive);
     public bool NeedsActivation => !IsStarting && !IsReady;
+    /// <summary>A trial is running and the licence is not active.</summary>
+    public bool IsTrialActive => License.TrialExpiresAt is not null && !License.IsActive;
     /// <summary>
     /// A key made only of whitespace cannot be submitted.
     /// </summary>
@@ -367,10 +371,10 @@ internal sealed partial class SettingsViewModel : Observable
     }
 
     public string ActionLabel => GestureLabels.Label(Selected.Kind);
-    public bool IsAppAction => Selected.Kind == GestureActionKind.App;
-    public bool IsCommandAction => Selected.Kind == GestureActionKind.Command;
-    public bool IsLinkAction => Selected.Kind == GestureActionKind.Link;
-    public bool IsKeysAction => Selected.Kind == GestureActionKind.Keys;
+    public bool IsAppAction => Selected.Kind == GestureActionKind.OpenApp;
+    public bool IsCommandAction => Selected.Kind == GestureActionKind.RunCommand;
+    public bool IsLinkAction => Selected.Kind == GestureActionKind.OpenLink;
+    public bool IsKeysAction => Selected.Kind == GestureActionKind.PressKeys;
 
     public string AppLabel => Selected.App?.Name ?? "Choose app…";
     public System.Windows.Media.ImageSource? AppIcon => Selected.App is { } app
@@ -453,7 +457,7 @@ internal sealed partial class SettingsViewModel : Observable
     public void SetAction(GestureActionKind kind) => Gestures.Update(_selectedLetter, b => b with { Kind = kind });
 
     public string? AppOwner(AppTarget app) =>
-        Gestures.OtherLetter(new GestureBinding { Kind = GestureActionKind.App, App = app }, _selectedLetter);
+        Gestures.OtherLetter(new GestureBinding { Kind = GestureActionKind.OpenApp, App = app }, _selectedLetter);
 
     public void SetApp(AppTarget app) => Gestures.Update(_selectedLetter, b => b with { App = app });
 
