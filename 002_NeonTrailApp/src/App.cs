@@ -32,6 +32,7 @@ internal sealed class App : Application
     private HwndSource _hotkeyWindow = null!;
     private DispatcherTimer _trialTimer = null!;
     private Forms.NotifyIcon _tray = null!;
+    private SettingsWindow? _settingsWindow;
 
     [STAThread]
     public static void Main() => new App().Run();
@@ -139,8 +140,20 @@ internal sealed class App : Application
         }
     }
 
+    /// <summary>Opens the settings window, or brings the open one forward.</summary>
     private void OpenSettings()
     {
+        if (_settingsWindow is null)
+        {
+            _settingsWindow = new SettingsWindow(_settings, CheckOrDownloadUpdate, darkFrame: !SystemTheme.AppsUseLightTheme);
+            _settingsWindow.Closed += (_, _) => _settingsWindow = null;
+            _settingsWindow.Show();
+        }
+        if (_settingsWindow.WindowState == WindowState.Minimized)
+        {
+            _settingsWindow.WindowState = WindowState.Normal;
+        }
+        _settingsWindow.Activate();
     }
 
     private void Quit()
