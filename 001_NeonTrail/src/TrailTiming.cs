@@ -27,6 +27,47 @@ public static class TrailTiming
         Math.Clamp((reach - distance) / (reach * share), 0, 1);
 
     /// <summary>
+    /// The share of the way from the drawn head to the cursor covered after <paramref name="elapsed"/>
+    /// seconds: each 1/120 s keeps <paramref name="smoothness"/> of the gap, so 0.45 closes 55% of
+    /// it per 120 Hz step and 0.9 only 10%.
+    /// </summary>
+    public static double SmoothingBlend(double smoothness, double elapsed) =>
+        1 - Math.Pow(Math.Clamp(smoothness, 0, 1), Math.Max(0, elapsed) * 120);
+
+    /// <summary>How far the path turns at <paramref name="b"/>: 0 straight on, π straight back.</summary>
+    public static double TurnAngle(Point2 a, Point2 b, Point2 c)
+    {
+        var (inward, outward) = (b - a, c - b);
+        return Math.Abs(Math.Atan2(inward.X * outward.Y - inward.Y * outward.X, inward.X * outward.X + inward.Y * outward.Y));
+    }
+
+    /// <summary>The unit direction pointing away from the inside of the turn at <paramref name="b"/>.</summary>
+    public static Point2 Outward(Point2 a, Point2 b, Point2 c)
+    {
+        var (inward, outward) = (Unit(b - a), Unit(c - b));
+        var away = Unit(inward - outward);
+        // A straight path has no inside; the sparks fly on ahead.
+        return away == Point2.Zero ? inward : away;
+    }
+
+    /// <summary>
+    /// Where a spark thrown from <paramref name="origin"/> at <paramref name="velocity"/> px/s is after
+    /// <paramref name="age"/> seconds; drag slows it, so it never flies further than velocity / 6.
+    /// </summary>
+    public static Point2 SparkPosition(Point2 origin, Point2 velocity, double age)
+    {
+        const double drag = 6;
+        var travel = (1 - Math.Exp(-drag * age)) / drag;
+        return new Point2(origin.X + velocity.X * travel, origin.Y + velocity.Y * travel);
+    }
+
+    private static Point2 Unit(Point2 v)
+    {
+        var length = Point2.Hypot(v.X, v.Y);
+        return length > 0 ? new Point2(v.X / length, v.Y / length) : Point2.Zero;
+    }
+
+    /// <summary>
     /// Display refreshes per frame: 1 up to 60 Hz and below 120 Hz, 2 at 120 Hz, 4 at 240 Hz.
     /// </summary>
     public static int RefreshStride(double refreshPeriod) =>

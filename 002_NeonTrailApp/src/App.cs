@@ -5,6 +5,7 @@ using System.Windows.Interop;
 using System.Windows.Threading;
 using NeonTrail.App.Input;
 using NeonTrail.App.Native;
+using NeonTrail.App.Overlay;
 using NeonTrail.App.Platform;
 using NeonTrail.App.UI;
 using NeonTrail.Gestures;
@@ -28,6 +29,7 @@ internal sealed class App : Application
     private LicenseManager _license = null!;
     private UpdateChecker _updates = null!;
     private GestureController _gestures = null!;
+    private TrailOverlay _overlay = null!;
     private SettingsViewModel _settings = null!;
     private HwndSource _hotkeyWindow = null!;
     private DispatcherTimer _trialTimer = null!;
@@ -50,6 +52,7 @@ internal sealed class App : Application
         _gestures = new GestureController(new HandwritingStore(AppPaths.DataFolder));
         _settings = new SettingsViewModel(_state, _gestures, _license, _updates, new StartupManager(), _state.Ui, _state.SaveUi);
 
+        _overlay = new TrailOverlay(_state, _license, Dispatcher);
         RegisterToggleShortcut();
         _tray = CreateTray();
         // Keeps the trial countdown current, and ends the trial when its time is up.
@@ -163,6 +166,7 @@ internal sealed class App : Application
         _trialTimer.Stop();
         _tray.Visible = false;
         _tray.Dispose();
+        _overlay.Dispose();
         _license.RefreshTrial(checkpoint: true);
         Shutdown();
     }

@@ -7,6 +7,8 @@ internal static class Win32
 {
     public delegate IntPtr WndProc(IntPtr hwnd, uint message, IntPtr wParam, IntPtr lParam);
 
+    public delegate IntPtr HookProc(int code, IntPtr wParam, IntPtr lParam);
+
     // Window styles and messages.
     public const uint WS_POPUP = 0x80000000;
     public const int WS_EX_TOPMOST = 0x00000008;
@@ -23,6 +25,14 @@ internal static class Win32
     public const uint SWP_NOACTIVATE = 0x0010;
     public const uint SWP_SHOWWINDOW = 0x0040;
     public static readonly IntPtr HWND_TOPMOST = new(-1);
+
+    // Screen and input hooks.
+    public const int SM_XVIRTUALSCREEN = 76;
+    public const int SM_YVIRTUALSCREEN = 77;
+    public const int SM_CXVIRTUALSCREEN = 78;
+    public const int SM_CYVIRTUALSCREEN = 79;
+    public const int WH_MOUSE_LL = 14;
+    public const uint WM_MOUSEMOVE = 0x0200;
 
     // Layered windows.
     public const byte AC_SRC_OVER = 0x00;
@@ -179,6 +189,21 @@ internal static class Win32
 
     [DllImport("user32.dll", SetLastError = true)]
     public static extern unsafe bool UpdateLayeredWindowIndirect(IntPtr hwnd, UPDATELAYEREDWINDOWINFO* info);
+
+    [DllImport("user32.dll")]
+    public static extern int GetSystemMetrics(int index);
+
+    [DllImport("user32.dll", SetLastError = true)]
+    public static extern bool GetCursorPos(out POINT point);
+
+    [DllImport("user32.dll", SetLastError = true)]
+    public static extern IntPtr SetWindowsHookEx(int kind, HookProc procedure, IntPtr module, uint threadId);
+
+    [DllImport("user32.dll")]
+    public static extern IntPtr CallNextHookEx(IntPtr hook, int code, IntPtr wParam, IntPtr lParam);
+
+    [DllImport("user32.dll", SetLastError = true)]
+    public static extern bool UnhookWindowsHookEx(IntPtr hook);
 
     [DllImport("user32.dll", SetLastError = true)]
     public static extern bool RegisterHotKey(IntPtr hwnd, int id, uint modifiers, uint virtualKey);
