@@ -49,7 +49,7 @@ internal sealed class App : Application
         var config = Configuration.Load();
         _license = new LicenseManager(new CredentialStore(), _http, config, DeviceIdentity.Hash);
         _updates = new UpdateChecker(_http, config);
-        _gestures = new GestureController(new HandwritingStore(AppPaths.DataFolder));
+        _gestures = new GestureController(_state, new HandwritingStore(AppPaths.DataFolder), Dispatcher);
         _settings = new SettingsViewModel(_state, _gestures, _license, _updates, new StartupManager(), _state.Ui, _state.SaveUi);
 
         _overlay = new TrailOverlay(_state, _license, Dispatcher);
@@ -167,6 +167,7 @@ internal sealed class App : Application
         _tray.Visible = false;
         _tray.Dispose();
         _overlay.Dispose();
+        _gestures.Dispose();
         _license.RefreshTrial(checkpoint: true);
         Shutdown();
     }
