@@ -39,6 +39,7 @@ internal sealed class TrailOverlay : IDisposable
     private Win32.RECT? _drawn;
     private double _lastFrame;
     private double _lastSeat;
+    private bool _disposed;
 
     public TrailOverlay(AppState state, LicenseManager license, Dispatcher dispatcher)
     {
@@ -74,6 +75,8 @@ internal sealed class TrailOverlay : IDisposable
 
     private void OnFrame()
     {
+        // A frame the clock queued before Quit finds the window gone.
+        if (_disposed) return;
         if (!CanDraw)
         {
             Rest();
@@ -165,8 +168,11 @@ internal sealed class TrailOverlay : IDisposable
     private void Rest()
     {
         _clock.Stop();
-        Erase();
-        _window.Present(_drawn);
+        if (_drawn is { } drawn)
+        {
+            Erase();
+            _window.Present(drawn);
+        }
         _window.SetVisible(false);
         _drawn = null;
         _path.Clear();
@@ -221,6 +227,7 @@ internal sealed class TrailOverlay : IDisposable
 
     public void Dispose()
     {
+        _disposed = true;
         SystemEvents.DisplaySettingsChanged -= OnDisplaySettingsChanged;
         _state.Trail.PropertyChanged -= OnAllowanceChanged;
         _license.PropertyChanged -= OnAllowanceChanged;
