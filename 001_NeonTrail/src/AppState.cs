@@ -54,7 +54,7 @@ public sealed class AppState : Observable
         Save();
     }
 
-    public void Save() =>
+    private void Save() =>
         AtomicFile.WriteAllText(_path, JsonSerializer.Serialize(new StoredState(Trail.ToData(), Gestures.ToData(), Ui)));
 
     private sealed record StoredState(TrailSettingsData? Trail, GestureSettingsData? Gestures, UiState? Ui);
