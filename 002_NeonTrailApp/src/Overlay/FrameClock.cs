@@ -72,10 +72,11 @@ internal sealed class FrameClock : IDisposable
             }
 
             var flushStarted = clock.Elapsed.TotalSeconds;
-            // A flush shorter than half the period counts as early. At 60 Hz (about 16.7 ms) that
-            // is anything under about 8.3 ms.
+            // A flush shorter than 2 ms, half the shortest period counted below (250 Hz), counts as
+            // early. The bound doesn't follow the estimate, so a faster display's real flushes
+            // still count and pull the estimate down from 60 Hz.
             if (Win32.DwmFlush() != 0 ||
-                clock.Elapsed.TotalSeconds - flushStarted < _period * 0.5)
+                clock.Elapsed.TotalSeconds - flushStarted < 0.002)
             {
                 // No composition right now (occlusion, sleep/wake): fall back to a paced spin
                 // at the last known rate rather than busy-looping.

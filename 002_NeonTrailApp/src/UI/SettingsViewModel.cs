@@ -134,7 +134,7 @@ internal sealed partial class SettingsViewModel : Observable
 
         state.Trail.PropertyChanged += OnTrailChanged;
         state.Gestures.PropertyChanged += (_, _) => RefreshGestures();
-        state.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(AppState.ToggleShortcutAvailable)) OnPropertyChanged(nameof(ToggleShortcutAvailable)); };
+        state.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(AppState.ToggleShortcutAvailable)) { OnPropertyChanged(nameof(ToggleShortcutAvailable)); OnPropertyChanged(nameof(ToggleTrailShortcut)); OnPropertyChanged(nameof(ToggleToolTip)); } };
         gestures.PropertyChanged += (_, _) => RefreshTraining();
         license.PropertyChanged += (_, _) => RefreshLicense();
         updates.PropertyChanged += (_, _) => RefreshUpdates();
