@@ -1,4 +1,3 @@
-using System.Text.Json;
 using System.Text.Json.Serialization;
 
 namespace NeonTrail.Gestures;
@@ -18,7 +17,7 @@ public sealed class GestureSettings : Observable
 {
     /// <summary>Every letter that can carry a gesture, in alphabetical order.</summary>
     public static IReadOnlyList<string> Letters { get; } =
-        Enumerable.Range(0x41, 26).Select(c => ((char)c).ToString()).ToArray();
+        Enumerable.Range('A', 26).Select(c => ((char)c).ToString()).ToArray();
 
     /// <summary>
     /// New settings start switched on; Load overwrites this.
@@ -40,7 +39,7 @@ public sealed class GestureSettings : Observable
     /// Counts only A–Z, so bindings stored under other keys never count; unset letters count as a
     /// fresh default binding.
     /// </summary>
-    public int ActiveCount => Enumerable.Count(Letters, letter => Binding(letter).IsActive);
+    public int ActiveCount => Letters.Count(letter => Binding(letter).IsActive);
 
     /// <summary>
     /// An unset letter gets a new default binding that is not stored; only Update keeps a change.

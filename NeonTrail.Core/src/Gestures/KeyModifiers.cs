@@ -1,6 +1,3 @@
-using System.Text.Json;
-using System.Text.Json.Serialization;
-
 namespace NeonTrail.Gestures;
 
 /// <summary>The modifier keys held with a key combination.</summary>

@@ -1,5 +1,3 @@
-using System;
-
 namespace NeonTrail.Trail;
 
 /// <summary>A trail color with all components in the 0...1 range.</summary>
@@ -22,6 +20,6 @@ public readonly record struct TrailColor(double R, double G, double B)
     /// cast; for example, 0.5 gives 127.5, which rounds to 128.
     /// </summary>
     private static byte ToByte(double value) => (byte)Math.Round(Math.Clamp(value, 0, 1) * 255.0);
-};
+}
 
 public readonly record struct PresetColors(TrailColor Outer, TrailColor Mid, TrailColor Inner);

@@ -1,5 +1,3 @@
-using System;
-using System.Linq;
 using SkiaSharp;
 
 namespace NeonTrail.Trail;
@@ -19,14 +17,14 @@ public static class TrailPreviewPainter
         TrailStyle style = TrailStyle.From(settings) with { MaxDistance = null };
 
         // The share of the preview curve the trail covers grows with the trail length setting.
-        var minutes = 0.5 + 0.5 * Math.Clamp((settings.TrailLength - 5) / 55.0, 0, 1);
+        var lengthFraction = 0.5 + 0.5 * Math.Clamp((settings.TrailLength - 5) / 55.0, 0, 1);
         // High contrast flips the card to a light background.
         canvas.Clear(style.HighContrast
             ? new SKColor(245, 245, 247) : new SKColor(13, 13, 18));
 
         // The covered share runs from 0.5 at a trail length of 5 up to 1.0 at 60 and above. For
         // example, 32.5 gives 0.75 of the curve.
-        Point2[] points = CurvePoints(width, height, minutes);
+        Point2[] points = CurvePoints(width, height, lengthFraction);
         var ribbon = TrailRenderer.Ribbon(
             points.Length,
             index => points[index],

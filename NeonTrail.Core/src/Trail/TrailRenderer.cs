@@ -403,10 +403,10 @@ public static class TrailRenderer
             // Strips span up to 6 segments and share end points; opacity is interpolated only
             // between each strip's two ends.
             var index1 = Math.Min(index0 + 6, count - 1);
-            var anyEnds = false;
+            var anyVisible = false;
             // A strip is skipped only when every point in it is fully transparent.
-            for (var j = index0; j <= index1 && !anyEnds; j++) anyEnds |= opacities[j] > 0;
-            if (anyEnds)
+            for (var j = index0; j <= index1 && !anyVisible; j++) anyVisible |= opacities[j] > 0;
+            if (anyVisible)
             {
                 stripPath.Reset();
                 stripPath.MoveTo(right[index0]);
@@ -446,9 +446,9 @@ public static class TrailRenderer
     /// <summary>
     /// Start angle and sweep of the head cap arc, turning away from the path's heading.
     /// </summary>
-    private static (float Start, float Sweep) CapArc(Point2[] centers, SKPoint rightEdge, SKPoint head)
+    private static (float Start, float Sweep) CapArc(Point2[] centers, SKPoint leftEdge, SKPoint head)
     {
-        var start = Math.Atan2(rightEdge.Y - head.Y, rightEdge.X - head.X);
+        var start = Math.Atan2(leftEdge.Y - head.Y, leftEdge.X - head.X);
         var heading = centers.Length > 1
             ? centers[0] - centers[1]
             : new Point2(1, 0);

@@ -1,6 +1,3 @@
-using System.Net.Http;
-using System.Net.Http.Json;
-
 namespace NeonTrail.Updates;
 
 /// <summary>Where the update check stands.</summary>
