@@ -1,8 +1,5 @@
-using System;
-using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
-using System.Linq;
 using NeonTrail.Gestures;
 using NeonTrail.Licensing;
 using NeonTrail.App.Input;
@@ -79,9 +76,9 @@ internal sealed class PresetOption : Observable
     public static System.Windows.Media.Color ToColor(TrailColor color, byte alpha = 255) =>
         System.Windows.Media.Color.FromArgb(
             alpha,
-            (byte)System.Math.Round(color.R * 255),
-            (byte)System.Math.Round(color.G * 255),
-            (byte)System.Math.Round(color.B * 255));
+            (byte)Math.Round(color.R * 255),
+            (byte)Math.Round(color.G * 255),
+            (byte)Math.Round(color.B * 255));
 }
 
 /// <summary>
@@ -115,7 +112,7 @@ internal sealed partial class SettingsViewModel : Observable
     private string _tab;
 
     public SettingsViewModel(AppState state, GestureController gestures, LicenseManager license, UpdateChecker updates,
-        NeonTrail.App.Platform.StartupManager startup, UiState ui, Action<UiState> saveUi)
+        StartupManager startup, UiState ui, Action<UiState> saveUi)
     {
         _state = state;
         GestureController = gestures;
@@ -128,7 +125,7 @@ internal sealed partial class SettingsViewModel : Observable
 
         // The options share state.Trail, so applying a preset from any option is visible to all of
         // them.
-        Presets = Presets_(state.Trail);
+        Presets = CreatePresetOptions(state.Trail);
         Letters = new ObservableCollection<LetterOption>(
             GestureSettings.Letters.Select(l => new LetterOption(l)));
 
@@ -149,7 +146,7 @@ internal sealed partial class SettingsViewModel : Observable
     /// The type is fully qualified because the Presets property shadows the Presets type inside
     /// this class.
     /// </summary>
-    private static List<PresetOption> Presets_(TrailSettings trail) =>
+    private static List<PresetOption> CreatePresetOptions(TrailSettings trail) =>
         [.. NeonTrail.Trail.Presets.All.Select(p => new PresetOption(p, trail))];
 
     public TrailSettings Trail => _state.Trail;
@@ -157,7 +154,7 @@ internal sealed partial class SettingsViewModel : Observable
     public GestureController GestureController { get; }
     public LicenseManager License { get; }
     public UpdateChecker Updates { get; }
-    public NeonTrail.App.Platform.StartupManager Startup { get; }
+    public StartupManager Startup { get; }
 
     public IReadOnlyList<PresetOption> Presets { get; }
     public ObservableCollection<LetterOption> Letters { get; }
@@ -171,10 +168,10 @@ internal sealed partial class SettingsViewModel : Observable
     /// Same wording as ToggleTrailTitle, with the shortcut appended only when it is available.
     /// </summary>
     public string ToggleToolTip =>
-        (Trail.Enabled ? "Turn trail off" : "Turn trail on") +
+        ToggleTrailTitle +
         (ToggleShortcutAvailable ? " (Ctrl+Alt+T)" : "");
 
-    // MARK: Tabs
+    // Tabs
 
     public bool IsTrailTab
     {
@@ -214,16 +211,16 @@ internal sealed partial class SettingsViewModel : Observable
         }
     }
 
-    // MARK: Trail
+    // Trail
 
     public string PresetLabel =>
         (Trail.CurrentPreset is { } p ? NeonTrail.Trail.Presets.Label(p) : null) ?? "Custom";
 
-    // MARK: Gestures
+    // Gestures
 
     public int ActiveGestureCount => Gestures.ActiveCount;
 
-    // MARK: General
+    // General
 
     public bool LaunchAtStartup
     {
@@ -231,7 +228,7 @@ internal sealed partial class SettingsViewModel : Observable
         set => Startup.SetEnabled(value);
     }
 
-    // MARK: Updates
+    // Updates
 
     public bool IsUpdateAvailable => Updates.Status == UpdateStatus.Available;
     public string UpdateVersionText => Updates.AvailableVersion is { } v ? "v" + v : "";
@@ -250,7 +247,7 @@ internal sealed partial class SettingsViewModel : Observable
         OnPropertyChanged(nameof(UpdateMenuTitle));
     }
 
-    // MARK: License
+    // License
 
     private bool _showLicenseEntry;
 
@@ -301,10 +298,10 @@ internal sealed partial class SettingsViewModel : Observable
     public bool HasTrialMessage => TrialMessage != null;
 
     /// <summary>
-    /// The checkout link is chosen by an exact match on the trial message text. Any change to that
-    /// wording elsewhere falls back to the pricing page.
+    /// The checkout link is chosen when the trial message is the claimed-trial offer; any other
+    /// message falls back to the pricing page.
     /// </summary>
-    public Uri BuyUrl => new(TrialMessage == "Free trials are paused right now. Use the code VICECITY for $3 off instead."
+    public Uri BuyUrl => new(TrialMessage == LicenseManager.TrialClaimedMessage
         ? "https://shop.example/api/checkout?plan=solo"
         : "https://shop.example/?platform=windows#pricing");
 
@@ -346,13 +343,13 @@ internal sealed partial class SettingsViewModel : Observable
         foreach (var p in Presets) p.Refresh();
     }
 
-    // MARK: Letters
+    // Letters
 
     public string ModifierLabel => GestureLabels.Label(Gestures.Modifier);
     public string ModifierCaption => GestureLabels.Label(Gestures.Modifier) + " + draw";
 
     public IReadOnlyList<GestureModifier> Modifiers { get; } =
-        System.Enum.GetValues<GestureModifier>();
+        Enum.GetValues<GestureModifier>();
 
     /// <summary>
     /// The letter selected when the window opens.
@@ -378,7 +375,7 @@ internal sealed partial class SettingsViewModel : Observable
 
     public string AppLabel => Selected.App?.Name ?? "Choose app…";
     public System.Windows.Media.ImageSource? AppIcon => Selected.App is { } app
-        ? NeonTrail.App.Platform.AppCatalog.Icon(app) : null;
+        ? AppCatalog.Icon(app) : null;
 
     public string CommandText
     {
@@ -418,7 +415,7 @@ internal sealed partial class SettingsViewModel : Observable
     public string? Tip => GestureSettings.Tip(_selectedLetter);
     public bool HasTip => Tip != null;
 
-    // MARK: Training
+    // Training
 
     public bool IsTraining => GestureController.TrainingLetter == _selectedLetter;
     public bool IsNotTraining => !IsTraining;
@@ -432,7 +429,7 @@ internal sealed partial class SettingsViewModel : Observable
 
     public bool HasUserStrokes => GestureController.HasUserStrokes(_selectedLetter);
 
-    // MARK: Mutations
+    // Mutations
 
     public void SelectLetter(string letter)
     {

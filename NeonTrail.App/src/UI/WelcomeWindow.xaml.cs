@@ -1,4 +1,3 @@
-using System;
 using System.Windows;
 using System.Windows.Interop;
 using NeonTrail.App.Native;
